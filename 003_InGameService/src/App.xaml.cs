@@ -17,6 +17,7 @@ namespace InGameService
 	{
 		public static bool IsDuplicateStartup = false;
 		public static bool IsAllowAppInstallerUpdate = false;
+		public static bool IsAutoUpdateStartup = false;
 
 		protected override void OnStartup(StartupEventArgs e)
 		{
@@ -34,6 +35,7 @@ namespace InGameService
 				if (e.Args != null && e.Args.Length > 0 && e.Args[0].ToLowerInvariant().Equals("autoupdate"))
 				{
 					IsDuplicateStartup = false;
+					IsAutoUpdateStartup = true;
 					var ci = Thread.CurrentThread.CurrentCulture;
 					string lang = ci.TwoLetterISOLanguageName;
 					string region = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName;

@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 
+using InGameCommonLibrary;
+
 namespace InGameService
 {
 	/// <summary>
@@ -78,20 +80,7 @@ namespace InGameService
 				MessageLinkBlock.Visibility = Visibility.Visible;
 				MessageLink.Inlines.Add(new Run(linkString));
 				MessageLink.NavigateUri = linkUri;
-				MessageLink.RequestNavigate += (sender, e) =>
-				{
-					if (e.Uri.IsFile)
-					{
-						if (e.Uri.LocalPath.Contains(' '))
-						{
-							string aFilePath = e.Uri.LocalPath.Split(' ')[0];
-							string Args = e.Uri.LocalPath.Replace(aFilePath, "");
-							System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(aFilePath, Args));
-						}
-						else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.LocalPath));
-					}
-					else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("iexplore.exe", e.Uri.AbsoluteUri));
-				};
+				MessageLink.RequestNavigate += (sender, e) => LinkLauncher.Open(e.Uri);
 			}
 			ConfirmButton.Click += (sender, e) => 
 			{
