@@ -46,7 +46,7 @@ namespace InGameService
 		{
 			foreach (var hotkey in hotkeys.Values)
 			{
-				if (hotkey.HasSameKeys(new HotkeySetting(hotkey.Type, modifiers, virtualKey)))
+				if (hotkey.Modifiers == modifiers && hotkey.VirtualKey == virtualKey)
 				{
 					HotkeyPressed?.Invoke(this, hotkey.Type);
 				}
