@@ -63,6 +63,7 @@ namespace AutoUpdateLibrary
             }
             catch (Exception e)
             {
+                File.Delete(downloadedFile);
                 this.report(UpdateStatus.UpdateVersionFileDownloadFailed, e);
                 return false;
             }
