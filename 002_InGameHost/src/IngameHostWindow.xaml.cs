@@ -157,11 +157,11 @@ namespace InGameHost
             };
             hostViewModel.OnEnvironmentNotifyFromService += (sender, e) =>
             {
-                var isWinVistaSP2OrWin7 = (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor > 1);
+                var isWin8OrWin81 = (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor > 1);
                 var isWin8AndAbove = (Environment.OSVersion.Version.Major > 6);
                 if ((int)sender == 0) // FLASH_CLIENT_NOT_FOUND
                 {
-                    if (isWinVistaSP2OrWin7)
+                    if (isWin8OrWin81)
                     {
                         var commandLine = Environment.GetFolderPath(Environment.SpecialFolder.System) + "/rundll32.exe url.dll,FileProtocolHandler wuapp.exe";
                         WarningDialog = new WarningWindow(WindowsUpdateFlashPlayerText, true, "Windows Update", new Uri(commandLine));
@@ -184,7 +184,7 @@ namespace InGameHost
 
                 if ((int)sender == 1) // FLASH_CLIENT_TOO_OLD
                 {
-                    if (isWinVistaSP2OrWin7)
+                    if (isWin8OrWin81)
                     {
                         var commandLine = Environment.GetFolderPath(Environment.SpecialFolder.System) + "/rundll32.exe url.dll,FileProtocolHandler wuapp.exe";
                         WarningDialog = new WarningWindow(WindowsUpdateFlashPlayerText, true, "Windows Update", new Uri(commandLine));
@@ -225,16 +225,16 @@ namespace InGameHost
                     Application.Current.Shutdown();
                 }
             };
-            hostViewModel.OnAppShutdownFromService += (sender, e) =>
+            hostViewModel.OnAppShutdownFromService += async (sender, e) =>
             {
                 if ((int)sender == 0) // duplicate app startup
                 {
                     // Show is non-modal, so this handler goes on to the shutdown without waiting
-                    // for the user.
+                    // for the user. The delay is awaited, so the UI thread draws the warning first.
                     WarningDialog = new WarningWindow("Dragon Eye will shutdown for update, and please quit playing game.", true, null, null);
                     WarningDialog.Owner = this;
                     WarningDialog.Show();
-                    System.Threading.Thread.Sleep(1000);
+                    await Task.Delay(1000);
                     Application.Current.Shutdown();
                 }
             };
