@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using AutoUpdateLibrary;
 using Xunit;
@@ -77,12 +78,26 @@ namespace InGame.Tests
 
             Assert.True(updater.CompareVersions());
             Assert.True(updater.IsAppInstallerFound);
-            Assert.True(await updater.DownloadInstallerAsync());
+            // WebClient posts progress through the caller's context: an ordered one, as the
+            // service's window thread is, so that no report comes after the download's result.
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new InlineContext());
+            var download = updater.DownloadInstallerAsync();
+            SynchronizationContext.SetSynchronizationContext(previous);
+            Assert.True(await download);
 
             Assert.Equal("installer v2", File.ReadAllText(updater.InstallerFile));
             Assert.Contains(UpdateStatus.AppInstallerWasFound, this.statuses);
             Assert.Contains(UpdateStatus.AppInstallerDownloadProgressed, this.statuses);
             Assert.Equal(UpdateStatus.AppInstallerDownloadSucceeded, this.statuses.Last());
+        }
+
+        private class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
+            }
         }
     }
 }
