@@ -10,9 +10,9 @@ namespace AutoUpdateLibrary
 
 		/// <summary>ローカルVersion情報のチェック失敗</summary>
 		LocalVersionFileCheckFailed,
-		/// <summary>アップデート予定VersionVersion情報のダウンロード失敗</summary>
+		/// <summary>アップデート予定Version情報のダウンロード失敗</summary>
 		UpdateVersionFileDownloadFailed,
-		/// <summary>アップデート予定VersionVersion情報のチェック失敗</summary>
+		/// <summary>アップデート予定Version情報のチェック失敗</summary>
 		UpdateVersionFileCheckFailed,
 
 		VersionFilesCompareSucceeded,

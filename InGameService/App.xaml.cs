@@ -1,9 +1,6 @@
 using System;
 using System.Threading;
 using System.Windows;
-using System.Xml.Serialization;
-using IOPath = System.IO.Path;
-using IO = System.IO;
 using System.Linq;
 using System.Globalization;
 using System.Diagnostics;
@@ -13,7 +10,7 @@ namespace InGameService
 	/// <summary>
 	/// Interaction logic for App.xaml
 	/// </summary>
-	public partial class App : System.Windows.Application
+	public partial class App : Application
 	{
 		public static bool IsDuplicateStartup = false;
 		public static bool IsAllowAppInstallerUpdate = false;
@@ -38,7 +35,7 @@ namespace InGameService
 					IsAutoUpdateStartup = true;
 					var ci = Thread.CurrentThread.CurrentCulture;
 					string lang = ci.TwoLetterISOLanguageName;
-					string region = System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName;
+					string region = RegionInfo.CurrentRegion.TwoLetterISORegionName;
 					try
 					{
 						ResourceDictionary rd = new ResourceDictionary();
@@ -74,12 +71,12 @@ namespace InGameService
 			base.OnStartup(e);
 		}
 
-		private System.Diagnostics.Process GetCurrentInstance()
+		private Process GetCurrentInstance()
 		{
-			System.Diagnostics.Process currentInstance = System.Diagnostics.Process.GetCurrentProcess();
+			Process currentInstance = Process.GetCurrentProcess();
 			string processName = currentInstance.ProcessName.Contains("vshost") ?
 				currentInstance.ProcessName.Replace(".vshost", "") : currentInstance.ProcessName;
-			System.Diagnostics.Process[] processList = System.Diagnostics.Process.GetProcessesByName(processName);
+			Process[] processList = Process.GetProcessesByName(processName);
 			foreach (var process in processList)
 			{
 				var pName = process.ProcessName;

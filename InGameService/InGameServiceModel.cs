@@ -117,7 +117,7 @@ namespace InGameService
 			}
 			if (updater.Patches.Count > 0)
 			{
-				// FILE_UPDATE_COPY_VERFIY_SUCCEED or FILE_UPDATE_INTERRUPT
+				// FILE_UPDATE_COPY_VERIFY_SUCCEED or FILE_UPDATE_INTERRUPT
 				notifyHost(updater.ApplyPatches() ? "appupdate 16" : "appupdate 14");
 			}
 			if (updater.IsAppInstallerFound && allowAppUpdate)

@@ -9,8 +9,6 @@ using System.Windows.Media;
 
 using System.Threading.Tasks;
 
-using InGameHost;
-
 using InGameCommonLibrary;
 using InGameHostLibrary;
 
@@ -66,7 +64,7 @@ namespace InGameHost
             FlashPlayerTooOldText = (string)this.FindResource("FlashPlayerTooOldText");
             WindowsUpdateFlashPlayerText = (string)this.FindResource("WindowsUpdateFlashPlayerText");
 
-            // search suppots.xml, and if found, then get game directory by file path.
+            // search Supports.xml, and if found, then get game directory by file path.
             App.CurrentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase).Replace("file:\\", "");
             // All subdirectories are searched and the first match wins. If no Supports.xml is
             // found, App.InGameDirectory is left unchanged.
@@ -101,7 +99,7 @@ namespace InGameHost
                 // The service reports alpha, but the slider shows transparency, so slider = 100 -
                 // alpha (alpha 80 shows as 20). A changed Value raises ValueChanged, which sends
                 // the alpha back to the service.
-                TransSlider.Value = (int)(100 - (int)sender);
+                TransSlider.Value = 100 - (int)sender;
             };
             hostViewModel.OnOverlayVisibleChangedFromService += (sender, e) =>
             {
@@ -148,7 +146,7 @@ namespace InGameHost
                     WarningDialog.Owner = this;
                     WarningDialog.ShowDialog();
                 }
-                if ((int)sender == 16) // FILE_UPDATE_COPY_VERFIY_SUCCEED
+                if ((int)sender == 16) // FILE_UPDATE_COPY_VERIFY_SUCCEED
                 {
                     WarningDialog = new WarningWindow(FileUpdateIsCompletedText, true, null, null);
                     WarningDialog.Owner = this;
@@ -158,7 +156,7 @@ namespace InGameHost
             hostViewModel.OnEnvironmentNotifyFromService += (sender, e) =>
             {
                 var isWin8OrWin81 = (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor > 1);
-                var isWin8AndAbove = (Environment.OSVersion.Version.Major > 6);
+                var isWin10OrLater = (Environment.OSVersion.Version.Major > 6);
                 if ((int)sender == 0) // FLASH_CLIENT_NOT_FOUND
                 {
                     if (isWin8OrWin81)
@@ -166,7 +164,7 @@ namespace InGameHost
                         var commandLine = Environment.GetFolderPath(Environment.SpecialFolder.System) + "/rundll32.exe url.dll,FileProtocolHandler wuapp.exe";
                         WarningDialog = new WarningWindow(WindowsUpdateFlashPlayerText, true, "Windows Update", new Uri(commandLine));
                     }
-                    else if (isWin8AndAbove)
+                    else if (isWin10OrLater)
                     {
                         WarningDialog = new WarningWindow(WindowsUpdateFlashPlayerText, false, "Windows Update", new Uri("ms-settings:windowsupdate"));
                     }
@@ -189,7 +187,7 @@ namespace InGameHost
                         var commandLine = Environment.GetFolderPath(Environment.SpecialFolder.System) + "/rundll32.exe url.dll,FileProtocolHandler wuapp.exe";
                         WarningDialog = new WarningWindow(WindowsUpdateFlashPlayerText, true, "Windows Update", new Uri(commandLine));
                     }
-                    else if (isWin8AndAbove)
+                    else if (isWin10OrLater)
                     {
                         WarningDialog = new WarningWindow(WindowsUpdateFlashPlayerText, true, "Windows Update", new Uri("ms-settings:windowsupdate"));
                     }
@@ -378,16 +376,16 @@ namespace InGameHost
 
                 // A press on the per-item delete button is left to its Click handler and is not
                 // treated as a replay.
-                var deleteButton = FindVisualChildren<Button>(listView, e);
+                var deleteButton = FindVisualChild<Button>(listView, e);
                 if (deleteButton != null)
                 {
                     return;
                 }
 
-                ListViewItem selectedListViewItem = FindVisualChildren<ListViewItem>(listView, e);
+                ListViewItem selectedListViewItem = FindVisualChild<ListViewItem>(listView, e);
                 if (selectedListViewItem != null && selectedListViewItem.IsSelected)
                 {
-                    var selectedStream = selectedListViewItem.Content is LiveStream ? selectedListViewItem.Content as LiveStream : null;
+                    var selectedStream = selectedListViewItem.Content as LiveStream;
                     if (selectedStream != null)
                     {
                         // locked in main window so play header should not be empty
@@ -565,8 +563,7 @@ namespace InGameHost
             }
 
             // check game process when dll download is completed
-            Task<bool> task = hostViewModel.WaitInGameProcessStartupAsync();
-            task.ContinueWith(antecedent => {
+            hostViewModel.WaitInGameProcessStartupAsync().ContinueWith(antecedent => {
                 if(antecedent.Result) {
                     var windowSrc = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
                     if (windowSrc != null && windowSrc.Handle != IntPtr.Zero)
@@ -591,8 +588,7 @@ namespace InGameHost
         {
             // False means no saved settings, which is treated as a first run. Defaults are then
             // loaded, and the help window opens in OnSourceInitialized.
-            var handle = hostViewModel.LoadInGameSettings();
-            if(!handle) {
+            if(!hostViewModel.LoadInGameSettings()) {
                 isFirstTimeStartup = true;
             }
 
@@ -677,7 +673,7 @@ namespace InGameHost
 
             hostViewModel.OnInitialized(this);
 
-            // if first time use, guild to help window
+            // if first time use, guide to help window
             if(isFirstTimeStartup) {
                 showHelpWindow();
             }
@@ -726,7 +722,7 @@ namespace InGameHost
             {
                 var listView = sender as ListView;
 
-                var selectedStream = (listView.SelectedItem != null ? listView.SelectedItem as LiveStream : null);
+                var selectedStream = listView.SelectedItem as LiveStream;
                 if (selectedStream != null)
                 {
                     // locked in main window so play header should not be empty
@@ -747,12 +743,12 @@ namespace InGameHost
             HelpWindow helpWindow = new HelpWindow(hostViewModel.SupportedGameCollection);
             // PointToScreen returns device pixels, while Left and Top take device-independent
             // units. At 150% scaling, a point at 300 device pixels becomes 200.
-            Point htmlPosition = MainGrid.PointToScreen(new Point(0, 0));
+            Point helpWindowPosition = MainGrid.PointToScreen(new Point(0, 0));
             PresentationSource pSource = PresentationSource.FromVisual(MainGrid);
-            htmlPosition = pSource.CompositionTarget.TransformFromDevice.Transform(htmlPosition);
+            helpWindowPosition = pSource.CompositionTarget.TransformFromDevice.Transform(helpWindowPosition);
             helpWindow.Owner = this;
-            helpWindow.Left = htmlPosition.X;
-            helpWindow.Top = htmlPosition.Y;
+            helpWindow.Left = helpWindowPosition.X;
+            helpWindow.Top = helpWindowPosition.Y;
             helpWindow.ShowDialog();
         }
 
@@ -760,7 +756,7 @@ namespace InGameHost
         /// Walks the visual tree depth-first and returns the first descendant of type T whose own
         /// hit test under the pointer succeeds. Returns null when none is found or depObj is null.
         /// </summary>
-        public static T FindVisualChildren<T>(DependencyObject depObj, System.Windows.Input.MouseEventArgs e) where T : DependencyObject
+        public static T FindVisualChild<T>(DependencyObject depObj, System.Windows.Input.MouseEventArgs e) where T : DependencyObject
         {
             if (depObj != null)
             {
@@ -772,7 +768,7 @@ namespace InGameHost
                         return (T)child;
                     }
 
-                    T childItem = FindVisualChildren<T>(child, e);
+                    T childItem = FindVisualChild<T>(child, e);
                     if (childItem != null) return childItem;
                 }
             }
