@@ -91,13 +91,5 @@ namespace InGame.Tests
             Assert.Contains(UpdateStatus.AppInstallerDownloadProgressed, this.statuses);
             Assert.Equal(UpdateStatus.AppInstallerDownloadSucceeded, this.statuses.Last());
         }
-
-        private class InlineContext : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                d(state);
-            }
-        }
     }
 }

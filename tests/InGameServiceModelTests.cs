@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using InGameCommonLibrary;
@@ -26,17 +25,6 @@ namespace InGame.Tests
         private readonly List<string> notifications = new List<string>();
         private readonly InGameHostViewModel host;
         private InGameServiceModel service;
-
-        /// <summary>
-        /// Raises the host's events on the listener's thread, before it answers the service.
-        /// </summary>
-        private class InlineContext : SynchronizationContext
-        {
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                d(state);
-            }
-        }
 
         public InGameServiceModelTests()
         {
